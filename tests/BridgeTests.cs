@@ -26,6 +26,44 @@ public class BridgeTests : IDisposable
 		WaitFor(received, "^42>hello");
 		WaitFor(received, "^7>hi there");
 	}
+	[Fact]
+	public void SendsZeroAndBannerAndReplacesAnOlderBridge()
+	{
+		game.Start();
+		var (first, output) = Start(Program.BridgeAppName);
+		WaitFor(AcceptBridge().Item2, "0");
+		WaitFor(output, Program.AppInformation);
+		Start(Program.BridgeAppName);
+		Assert.True(first.WaitForExit(30000), "The older bridge still runs");
+		WaitFor(AcceptBridge().Item2, "0");
+	}
+
+	[Fact]
+	public void SaysWhenNoGameListens()
+	{
+		WaitFor(Start(Program.BridgeAppName).Item2, "was not detected");
+	}
+
+	[Fact]
+	public void KeepsRunningAfterAChatroomIdThatIsNoNumber()
+	{
+		game.Start();
+		var (bridge, output) = Start(Program.BridgeAppName);
+		AcceptBridge().Item1.GetStream().Write("IDabc"u8);
+		WaitFor(output, "Error processing message");
+		Assert.False(bridge.HasExited);
+	}
+
+	[Fact]
+	public void SaysWhenTheGameClosesTheConnection()
+	{
+		game.Start();
+		var output = Start(Program.BridgeAppName).Item2;
+		var (connection, received) = AcceptBridge();
+		WaitFor(received, "0");
+		connection.Close();
+		WaitFor(output, "Connection closed by remote host");
+	}
 
 	(Process, StringBuilder) Start(string name)
 	{
