@@ -36,8 +36,11 @@ public class Program
 			};
 			_tcpListenerThread.Start();
 			// The listener thread is a background thread and would not keep the process alive, so
-			// Main waits here without end.
+			// Main waits here until the thread ends and cancels the token.
 			await Task.Delay(-1, _cts.Token);
+		}
+		catch (OperationCanceledException)
+		{
 		}
 		catch (SocketException exception)
 		{
@@ -117,6 +120,7 @@ public class Program
 				Thread.Sleep(1000);
 			}
 		}
+		_cts?.Cancel();
 	}
 	/// <summary>
 	/// Only reset, abort and shutdown end the loop; other IO errors are logged and retried after

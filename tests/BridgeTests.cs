@@ -58,11 +58,12 @@ public class BridgeTests : IDisposable
 	public void SaysWhenTheGameClosesTheConnection()
 	{
 		game.Start();
-		var output = Start(Program.BridgeAppName).Item2;
+		var (bridge, output) = Start(Program.BridgeAppName);
 		var (connection, received) = AcceptBridge();
 		WaitFor(received, "0");
 		connection.Close();
 		WaitFor(output, "Connection closed by remote host");
+		Assert.True(bridge.WaitForExit(30000) && bridge.ExitCode == 0, "The bridge did not exit");
 	}
 
 	(Process, StringBuilder) Start(string name)
