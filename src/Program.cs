@@ -53,14 +53,14 @@ public class Program
 	static void WriteLineBetter(object obj, ConsoleColor color = ConsoleColor.Red)
 	{
 		ConsoleColor defBack = Console.BackgroundColor;
-		ConsoleColor forBack = Console.ForegroundColor;
+		ConsoleColor defFore = Console.ForegroundColor;
 		Console.BackgroundColor = color;
 		// The old background colour becomes the text colour, so the line prints in inverted
 		// colours.
 		Console.ForegroundColor = defBack;
 		Console.WriteLine(obj);
 		Console.BackgroundColor = defBack;
-		Console.ForegroundColor = forBack;
+		Console.ForegroundColor = defFore;
 	}
 	static Process[] GetRunningBridgesExceptItself()
 	{
@@ -138,15 +138,15 @@ public class Program
 	}
 	static async Task ConnectToKickChatroom(int chatroomID)
 	{
-		IKickClient client = new KickClient();
-		client.OnMessage += async (sender, e) =>
+		IKickClient kickClient = new KickClient();
+		kickClient.OnMessage += async (sender, e) =>
 		{
 			// Each chat message goes to the game as "^" + sender id + ">" + content, for example
 			// "^42>hello".
 			await SendMessageAsync($"^{e.Data.Sender.Id}>{e.Data.Content}");
 		};
-		await client.ListenToChatRoomAsync(chatroomID);
-		await client.ConnectAsync();
+		await kickClient.ListenToChatRoomAsync(chatroomID);
+		await kickClient.ConnectAsync();
 		WriteLineBetter("Connected to Kick!", ConsoleColor.Green);
 	}
 	static async Task ProcessMessage(string message)
