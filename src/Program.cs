@@ -65,7 +65,7 @@ public class Program
 	static Process[] GetRunningBridgesExceptItself()
 	{
 		int currentPid = Process.GetCurrentProcess().Id;
-		return Process.GetProcessesByName(Program.BridgeAppName).Where(p => p.Id != currentPid).ToArray();
+		return Process.GetProcessesByName(BridgeAppName).Where(p => p.Id != currentPid).ToArray();
 	}
 	static void CleanupBeforeExit()
 	{
@@ -156,10 +156,9 @@ public class Program
 			switch (message)
 			{
 				case string s when s.StartsWith("ID"):
-					string id = s;
 					// The text after the two-letter prefix is the chatroom number, so "ID123"
 					// gives 123. A non-numeric rest throws, and the catch below logs it.
-					int chatroomID = int.Parse(id.Substring(2, s.Length - 2));
+					int chatroomID = int.Parse(s.Substring(2));
 					await ConnectToKickChatroom(chatroomID);
 					break;
 			}
